@@ -1,0 +1,8 @@
+namespace MQTTnet.Diagnostics.PacketInspection
+{
+    public enum MqttPacketFlowDirection
+    {
+        Inbound,
+        Outbound
+    }
+}
