@@ -36,6 +36,9 @@ namespace MqttPacketTrace.Tests
             return new ReadOnlySequence<byte>(first, 0, second, second.Memory.Length);
         }
 
+        static (string, string, MqttQualityOfServiceLevel?, ushort, bool, bool) Describe(MqttPacketTraceRecord record) =>
+            (record.PacketType, record.Topic, record.QualityOfServiceLevel, record.PacketIdentifier, record.Retain, record.Dup);
+
         [Fact]
         public void TraceInbound_FixedHeaderAndBody_RecordsHeaderRemainingLengthAndBody()
         {
@@ -85,15 +88,9 @@ namespace MqttPacketTrace.Tests
             tracer.TraceInbound(new MqttSubAckPacket { PacketIdentifier = 7 }, bytes);
             tracer.TraceInbound(new MqttPingReqPacket(), bytes);
 
-            var publish = _records[0];
-            Assert.Equal(("PUBLISH", "t", MqttQualityOfServiceLevel.ExactlyOnce, (ushort)5, true, true),
-                (publish.PacketType, publish.Topic, publish.QualityOfServiceLevel, publish.PacketIdentifier, publish.Retain, publish.Dup));
-            var subAck = _records[1];
-            Assert.Equal(("SUBACK", null, null, (ushort)7, false, false),
-                (subAck.PacketType, subAck.Topic, subAck.QualityOfServiceLevel, subAck.PacketIdentifier, subAck.Retain, subAck.Dup));
-            var pingReq = _records[2];
-            Assert.Equal(("PINGREQ", null, null, (ushort)0, false, false),
-                (pingReq.PacketType, pingReq.Topic, pingReq.QualityOfServiceLevel, pingReq.PacketIdentifier, pingReq.Retain, pingReq.Dup));
+            Assert.Equal(("PUBLISH", "t", MqttQualityOfServiceLevel.ExactlyOnce, (ushort)5, true, true), Describe(_records[0]));
+            Assert.Equal(("SUBACK", null, null, (ushort)7, false, false), Describe(_records[1]));
+            Assert.Equal(("PINGREQ", null, null, (ushort)0, false, false), Describe(_records[2]));
         }
 
         [Fact]
