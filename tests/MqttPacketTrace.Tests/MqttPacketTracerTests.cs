@@ -9,8 +9,9 @@ namespace MqttPacketTrace.Tests
 {
     public sealed class MqttPacketTracerTests
     {
-        // PUBLISH at QoS 1 to "t" with packet identifier 5 and payload "x"; the header part is the
-        // first six bytes.
+        // PUBLISH at QoS 1 to "t" with packet identifier 5 and payload "x". PublishBuffer hands in
+        // the first six bytes as the header part and the last two as the payload, so that a cut can
+        // fall inside either.
         static readonly byte[] Publish = [0x32, 0x06, 0x00, 0x01, 0x74, 0x00, 0x05, 0x78];
 
         readonly List<MqttPacketTraceRecord> _records = [];
