@@ -284,6 +284,9 @@ namespace MQTTnet.Diagnostics.PacketTracing
         {
             Describe(packet, out var topic, out var qosLevel, out var packetIdentifier, out var retain, out var dup);
 
+            // Read before the client id, so that a record sent as committed carries the id Commit set.
+            var isCommitted = _isCommitted;
+
             var record = new MqttPacketTraceRecord
             {
                 Timestamp = DateTime.UtcNow,
@@ -301,10 +304,14 @@ namespace MQTTnet.Diagnostics.PacketTracing
             };
 
             // Once committed, records go straight to the sink without taking the lock, so the sink
-            // may be called concurrently from several threads.
-            if (_isCommitted)
+            // may be called concurrently from several threads; none is sent once the trace is stopped.
+            if (isCommitted)
             {
-                _sink(record);
+                if (!_isStopped)
+                {
+                    _sink(record);
+                }
+
                 return;
             }
 
@@ -319,11 +326,12 @@ namespace MQTTnet.Diagnostics.PacketTracing
                 }
             }
 
-            // The buffer was released while the packet was being processed: deliver directly
-            // unless the trace has been stopped.
+            // The buffer was released while the packet was being processed, after the client id was
+            // read: unless the trace has been stopped, Commit has set the committed flag under the
+            // lock, so publishing again takes the committed path with the client id.
             if (!_isStopped)
             {
-                _sink(record);
+                Publish(packet, direction, length, rawBytes, isTruncated);
             }
         }
 

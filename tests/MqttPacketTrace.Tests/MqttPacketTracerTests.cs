@@ -119,6 +119,10 @@ namespace MqttPacketTrace.Tests
             tracer.TraceInbound(new MqttPingReqPacket(), new ReadOnlySequence<byte>(Publish));
             tracer.Commit("c1");
 
+            // Abandon after Commit, while a trace is already past the capturing check.
+            var committed = CreateTracer();
+            committed.TraceInbound(new MqttPingReqPacket(), new ReadOnlySequence<byte>(new AbandoningMemory(committed).Memory));
+
             Assert.Empty(_records);
             Assert.True(tracer.IsStopped);
         }
@@ -211,6 +215,28 @@ namespace MqttPacketTrace.Tests
             off.Commit("c1", new MqttPacketTraceOptions { IncludeRawBytes = false });
 
             Assert.Null(Assert.Single(_records).RawBytes);
+        }
+
+        // Abandons the tracer when the traced bytes are read, that is, after the capturing check.
+        sealed class AbandoningMemory(MqttPacketTracer tracer) : MemoryManager<byte>
+        {
+            public override Memory<byte> Memory => CreateMemory(Publish.Length);
+
+            public override Span<byte> GetSpan()
+            {
+                tracer.Abandon();
+                return Publish;
+            }
+
+            public override MemoryHandle Pin(int elementIndex = 0) => throw new NotSupportedException();
+
+            public override void Unpin()
+            {
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+            }
         }
 
         sealed class Segment : ReadOnlySequenceSegment<byte>
