@@ -1,7 +1,9 @@
 using System.Buffers;
+using MQTTnet.Diagnostics.PacketInspection;
 using MQTTnet.Formatter;
 using MQTTnet.Internal;
 using MQTTnet.Packets;
+using MQTTnet.Protocol;
 
 namespace MQTTnet.Diagnostics.PacketTracing
 {
@@ -138,7 +140,7 @@ namespace MQTTnet.Diagnostics.PacketTracing
                 rawBytes = CaptureFromParts(fixedHeader, body, totalLength, out truncated);
             }
 
-            Publish(packet, MQTTnet.Diagnostics.PacketInspection.MqttPacketFlowDirection.Inbound, totalLength, rawBytes, truncated);
+            Publish(packet, MqttPacketFlowDirection.Inbound, totalLength, rawBytes, truncated);
         }
 
         public void TraceInbound(MqttPacket packet, in ReadOnlySequence<byte> rawPacket)
@@ -163,7 +165,7 @@ namespace MQTTnet.Diagnostics.PacketTracing
                 rawPacket.Slice(0, capturedLength).CopyTo(rawBytes);
             }
 
-            Publish(packet, MQTTnet.Diagnostics.PacketInspection.MqttPacketFlowDirection.Inbound, length, rawBytes, truncated);
+            Publish(packet, MqttPacketFlowDirection.Inbound, length, rawBytes, truncated);
         }
 
         public void TraceOutbound(MqttPacket packet, in MqttPacketBuffer buffer)
@@ -196,7 +198,7 @@ namespace MQTTnet.Diagnostics.PacketTracing
                 }
             }
 
-            Publish(packet, MQTTnet.Diagnostics.PacketInspection.MqttPacketFlowDirection.Outbound, length, rawBytes, truncated);
+            Publish(packet, MqttPacketFlowDirection.Outbound, length, rawBytes, truncated);
         }
 
         byte[] CaptureFromParts(byte fixedHeader, ArraySegment<byte> body, int totalLength, out bool isTruncated)
@@ -280,7 +282,7 @@ namespace MQTTnet.Diagnostics.PacketTracing
             return true;
         }
 
-        void Publish(MqttPacket packet, MQTTnet.Diagnostics.PacketInspection.MqttPacketFlowDirection direction, int length, byte[] rawBytes, bool isTruncated)
+        void Publish(MqttPacket packet, MqttPacketFlowDirection direction, int length, byte[] rawBytes, bool isTruncated)
         {
             Describe(packet, out var topic, out var qosLevel, out var packetIdentifier, out var retain, out var dup);
 
@@ -339,7 +341,7 @@ namespace MQTTnet.Diagnostics.PacketTracing
         /// Only publish packets carry topic, QoS, retain and dup; other packets with an identifier
         /// report just that, and all others report zero and defaults.
         /// </summary>
-        static void Describe(MqttPacket packet, out string topic, out MQTTnet.Protocol.MqttQualityOfServiceLevel? qualityOfServiceLevel, out ushort packetIdentifier, out bool retain, out bool dup)
+        static void Describe(MqttPacket packet, out string topic, out MqttQualityOfServiceLevel? qualityOfServiceLevel, out ushort packetIdentifier, out bool retain, out bool dup)
         {
             topic = null;
             qualityOfServiceLevel = null;
@@ -391,13 +393,13 @@ namespace MQTTnet.Diagnostics.PacketTracing
 
         public string PacketType { get; init; }
 
-        public MQTTnet.Protocol.MqttQualityOfServiceLevel? QualityOfServiceLevel { get; init; }
+        public MqttQualityOfServiceLevel? QualityOfServiceLevel { get; init; }
 
         public byte[] RawBytes { get; init; }
 
         public bool Retain { get; init; }
 
-        public MQTTnet.Diagnostics.PacketInspection.MqttPacketFlowDirection Direction { get; init; }
+        public MqttPacketFlowDirection Direction { get; init; }
 
         public DateTime Timestamp { get; init; }
 
